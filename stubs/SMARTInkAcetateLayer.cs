@@ -80,7 +80,7 @@ namespace SMARTInkAcetateLayer
       Content = _canvas;
       _canvas.ContextMenu = _menu;
       _canvas.StrokeCollected += Canvas_StrokeCollected;
-      _canvas.Gesture += (sender, e) => { if (Gesture != null) Gesture(this, new GestureEventArgs(e.GetGestureRecognitionResults()[0].ApplicationGesture)); };
+      _canvas.Gesture += Canvas_Gesture;
       PreviewMouseDown += (sender, e) => { if (e.StylusDevice == null) UseToolOf(MousePointerId); };
       PreviewStylusDown += (sender, e) => UseToolOf(e.StylusDevice.Id);
       AddMenuItem("Turn off ink for this app", () => RaiseTurnOffInk(true));
@@ -294,6 +294,15 @@ namespace SMARTInkAcetateLayer
         Stroke(this, new StrokeEventArgs(ink));
       if (!_forceGrouping)
         CompleteGroup();
+    }
+
+    void Canvas_Gesture(object sender, InkCanvasGestureEventArgs e)
+    {
+      ApplicationGesture gesture = e.GetGestureRecognitionResults()[0].ApplicationGesture;
+      if (gesture != ApplicationGesture.NoGesture && Gesture != null)
+        Gesture(this, new GestureEventArgs(gesture));
+      // the stroke stays ink
+      e.Cancel = true;
     }
 
     void CompleteGroup()
