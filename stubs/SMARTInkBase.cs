@@ -391,8 +391,9 @@ namespace SMARTInkBase
     public static bool IsSMARTInkHiddenWindow(IntPtr hWnd)
     {
       uint processId;
-      NativeInterop.GetInstance().GetWindowThreadProcessId(hWnd, out processId);
-      return processId == (uint)Process.GetCurrentProcess().Id && !User32.IsWindowVisible(hWnd);
+      INativeInterop interop = NativeInterop.GetInstance();
+      interop.GetWindowThreadProcessId(hWnd, out processId);
+      return processId == (uint)Process.GetCurrentProcess().Id && !interop.IsWindowVisible(hWnd);
     }
   }
 
