@@ -421,7 +421,10 @@ namespace LorlaLia
 			{
 				CreateAcetate();
 			}
-			m_overlay.AddStroke(color, penWidth, isCalligraphic, isHighlighter, inkPoints, matrix, dashArray);
+			if (m_overlay != null)
+			{
+				m_overlay.AddStroke(color, penWidth, isCalligraphic, isHighlighter, inkPoints, matrix, dashArray);
+			}
 		}
 
 		public List<int> GetAllStrokeIds()
@@ -1282,7 +1285,10 @@ namespace LorlaLia
 			{
 				CreateAcetate();
 			}
-			m_overlay.ForceGrouping(bForceGrouping);
+			if (m_overlay != null)
+			{
+				m_overlay.ForceGrouping(bForceGrouping);
+			}
 		}
 
 		public void EnablePointFiltering(bool bEnablePointFiltering)
@@ -1291,7 +1297,10 @@ namespace LorlaLia
 			{
 				CreateAcetate();
 			}
-			m_overlay.SetPointFilteringEnabled(bEnablePointFiltering);
+			if (m_overlay != null)
+			{
+				m_overlay.SetPointFilteringEnabled(bEnablePointFiltering);
+			}
 		}
 
 		private const string identifier = "SMARTDefaultOverlay";
