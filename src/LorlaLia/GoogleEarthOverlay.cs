@@ -49,7 +49,7 @@ namespace LorlaLia
       if (!_created)
       {
         INativeInterop localInterop = NativeInterop.GetInstance(nativeInterop);
-        int nExStyle = NativeInterop.GetInstance().GetWindowLong(processInfo.HWND, -16);
+        int nExStyle = NativeInterop.GetInstance().GetWindowLong(processInfo.HWND, -20);
         IntPtr hWndParent = localInterop.GetParent(processInfo.HWND);
         if (hWndParent == IntPtr.Zero && (nExStyle & NativeInteropDefinitions.WS_EX_LAYERED) != 0)
         {
@@ -67,7 +67,7 @@ namespace LorlaLia
         }
         else
         {
-          _pendingWindows = new List<IntPtr>();
+          _pendingWindows = _pendingWindows ?? new List<IntPtr>();
           _pendingWindows.Add(processInfo.HWND);
           return;
         }
@@ -126,7 +126,7 @@ namespace LorlaLia
           if (skipRegistration) { windowRegistrationChanged(true); return; }
           SBSDKWindowContactProperties winProps = ((_overlayOptions & OverlayOptions.EnableMouse) > 0) ? SBSDKWindowContactProperties.BlockMouse : SBSDKWindowContactProperties.None;
           m_helper.GetSBSDKConnector().RegisterWindows(_overlayConsumer, childWindows, true, winProps, SBSDKWindowGestureProperties.AllTouches);
-          m_helper.GetSBSDKConnector().RegisterWindow(_overlayConsumer, HWNDAttached.ToInt32(), true, winProps, SBSDKWindowGestureProperties.AllTouches);
+          m_helper.GetSBSDKConnector().RegisterWindow(_overlayConsumer, secondaryWin.ToInt32(), true, winProps, SBSDKWindowGestureProperties.AllTouches);
         }
       }
       base.RegisterUnderlyingWindows();
