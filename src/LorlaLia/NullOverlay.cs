@@ -16,6 +16,7 @@ namespace LorlaLia
   public class NullOverlay : IOverlay
   {
     static List<string> _processRegistryNames;
+    static List<string> _sessionOnlyNames = new List<string>();
     private bool _closed = false;
     const string identifier = "SMARTNullOverlay";
     const double version = 1.0;
@@ -37,20 +38,22 @@ namespace LorlaLia
         return false;
 
       _processRegistryNames.Add(name);
-      if (!sessionOnly)
+      if (sessionOnly)
+        _sessionOnlyNames.Add(name);
+      else
       {
         Directory.CreateDirectory(Path.GetDirectoryName(ListFilePath));
-        File.WriteAllLines(ListFilePath, _processRegistryNames);
+        File.WriteAllLines(ListFilePath, _processRegistryNames.Except(_sessionOnlyNames));
       }
       return true;
     }
 
     /// <summary>
-    /// Reads the user's list again
+    /// Reads the user's list again; the names added for this session only stay
     /// </summary>
     public static void Reinitialize()
     {
-      _processRegistryNames = File.Exists(ListFilePath) ? File.ReadAllLines(ListFilePath).ToList() : new List<string>();
+      _processRegistryNames = (File.Exists(ListFilePath) ? File.ReadAllLines(ListFilePath) : new string[0]).Concat(_sessionOnlyNames).ToList();
     }
 
     static List<string> ProcessRegistryNames

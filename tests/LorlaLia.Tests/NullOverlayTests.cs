@@ -46,6 +46,12 @@ namespace LorlaLia.Tests
 
       NullOverlay.Reinitialize();
       Assert.NotNull(prototype.CreateOverlay(null, new TestProcessInfo("notepad"), null));
+
+      Assert.True(NullOverlay.UserAddProcessToNullOverlayList(new TestProcessInfo("mspaint"), true));
+      Assert.True(NullOverlay.UserAddProcessToNullOverlayList(new TestProcessInfo("wordpad"), false));
+      Assert.Equal(new[] { "notepad.exe", "wordpad.exe" }, File.ReadAllLines(NullOverlay.ListFilePath));
+      NullOverlay.Reinitialize();
+      Assert.NotNull(prototype.CreateOverlay(null, new TestProcessInfo("mspaint"), null));
     }
   }
 }
