@@ -196,7 +196,7 @@ namespace LorlaLia
 			m_helper.OnToolChange += new SMARTInkSBSDKConnector.Events.ToolChangedExHandler(m_helper_OnToolChange);
 			m_helper.BoardNumberChanged += new SMARTInkSBSDKConnector.Events.BoardNumberChangeHandler(m_helper_BoardNumberChanged);
 
-			_overlayConsumer = new OverlaySBSDKConsumer(null, m_hWndAttached, overlay_MouseDownOrSBInkStart, OverlaySBSDBConsumer_WindowRegistrationChanged);
+			_overlayConsumer = new OverlaySBSDKConsumer(null, m_hWndAttached, overlay_MouseDownOrSBInkStart, OverlaySBSDKConsumer_WindowRegistrationChanged);
 
 			MouseHook.GlobalMouseDown += new MouseHook.GlobalMouseDownHandler(overlay_GlobalMouseDown);
 			ScreenCapture.ScreenCaptureStateChanged += ScreenCapture_ScreenCaptureStateChanged;
@@ -637,7 +637,7 @@ namespace LorlaLia
 			_lastChildWindowList = NativeInteropHelpers.GetChildWindows(m_hWndAttached);
 		}
 
-		protected void OverlaySBSDBConsumer_WindowRegistrationChanged(int hWnd, bool bWindowWasAttached)
+		protected void OverlaySBSDKConsumer_WindowRegistrationChanged(int hWnd, bool bWindowWasAttached)
 		{
 			List<int> childWindows = m_childWindowMonitor.GetCurrentChildWindowList(m_hWndAttached.ToInt32());
 			if (m_hWndAttached.ToInt32() == hWnd || childWindows.Contains(hWnd))
@@ -984,20 +984,20 @@ namespace LorlaLia
 				if (boardInfo != null)
 				{
 					List<int> boards = boardInfo.WindowLocation(windowRect);
-					bool b_GetNew = true;
+					bool bSameBoards = true;
 					if (BoardIds == null || boards.Count != BoardIds.Count)
-						b_GetNew = false;
+						bSameBoards = false;
 					else
 					{
 						foreach (int i in boards)
 						{
 							if (!BoardIds.Contains(i))
 							{
-								b_GetNew = false;
+								bSameBoards = false;
 							}
 						}
 					}
-					if (!b_GetNew)
+					if (!bSameBoards)
 						BoardIds = boards;
 
 					bool bHasAttachedBoard = boardInfo.HasAttachedBoard();
