@@ -1097,10 +1097,10 @@ namespace LorlaLia
 				//check for moving
 				if (!e.LocationChange)
 				{
-					if (m_startDragging >= 2)
+					if (m_startDragging >= DragRecognitionCount)
 					{
 						m_stopDragging++;
-						if (m_stopDragging > 2)
+						if (m_stopDragging > DragRecognitionCount)
 						{
 							if (m_overlay != null)
 							{
@@ -1116,10 +1116,10 @@ namespace LorlaLia
 				{
 					m_stopDragging = 0;
 
-					if (m_startDragging < 2)
+					if (m_startDragging < DragRecognitionCount)
 						m_startDragging++;
 
-					if (m_startDragging >= 2 && !m_bhidden)
+					if (m_startDragging >= DragRecognitionCount && !m_bhidden)
 					{
 						HideOverlayWindow();
 						m_bhidden = true;
