@@ -954,7 +954,7 @@ namespace LorlaLia
 
 		protected void m_overlay_Activated(object sender, EventArgs e)
 		{
-			if (m_overlayLoaded && (IntPtr)NativeInterop.GetInstance(null).GetForegroundWindow() != m_hWndAttached)
+			if (m_overlayLoaded && NativeInterop.GetInstance(null).GetForegroundWindow() != m_hWndAttached)
 			{
 				overlayLocationAndZOrderUpdate(m_windowData.AttachedWindowRect, true);
 			}
@@ -1257,10 +1257,9 @@ namespace LorlaLia
 
 		private void overlay_GlobalMouseDown(object sender, GlobalMouseEventArgs e)
 		{
-			bool b_itsToolbar = false;
 			if (m_overlay != null)
 			{
-				m_overlay.Dispatcher.BeginInvoke(new Action<Point, bool>(GlobalMouseDown), new object[] { e.MousePoint, b_itsToolbar });
+				m_overlay.Dispatcher.BeginInvoke(new Action<Point, bool>(GlobalMouseDown), new object[] { e.MousePoint, false });
 			}
 		}
 		private void GlobalMouseDown(Point point, bool bIsSMARTInkToolbarClick = false)
@@ -1353,7 +1352,7 @@ namespace LorlaLia
 				m_overlay.Configure(_overlayOptions);
 			}
 
-			if ((bool)((oldOpts & OverlayOptions.ReportWindowTouches) != (_overlayOptions & OverlayOptions.ReportWindowTouches)))
+			if ((oldOpts & OverlayOptions.ReportWindowTouches) != (_overlayOptions & OverlayOptions.ReportWindowTouches))
 			{
 				// ReportWindowTouches added or removed; Register/Unregister underlying windows to update flags
 				UnregisterAllWindows();
