@@ -34,7 +34,7 @@ namespace LorlaLia
     {
       Rect intersectRect = Rect.Intersect(winRec, boardRec);
 
-      if (!intersectRect.IsEmpty && ((double)intersectRect.Width * (double)intersectRect.Height / (double)winRec.Width / (double)winRec.Height >= 0.5))
+      if (!intersectRect.IsEmpty && (intersectRect.Width * intersectRect.Height / winRec.Width / winRec.Height >= 0.5))
         return true;
       else
         return false;
@@ -42,23 +42,15 @@ namespace LorlaLia
 
 
     /// <summary>
-    /// ink color convert from color to unit32 format
+    /// ink color convert from color to uint32 format
     /// </summary>
     uint ConvertColor2UINT(System.Windows.Media.Color color)
     {
-      uint iTmp;
-      uint Tmp;
-      byte bTmp;
-      iTmp = 0;
-      Tmp = 0;
+      uint red = color.R;
+      uint green = color.G;
+      uint blue = color.B;
 
-      bTmp = color.R;
-      iTmp = color.G;
-      Tmp = color.B;
-
-      iTmp <<= 8;
-      Tmp <<= 16;
-      return (bTmp | iTmp | Tmp);
+      return red | (green << 8) | (blue << 16);
     }
 
     public OverlayInfo GetOverlayInfo()
