@@ -49,7 +49,7 @@ namespace LorlaLia
       if (!_created)
       {
         INativeInterop localInterop = NativeInterop.GetInstance(nativeInterop);
-        int nExStyle = NativeInterop.GetInstance().GetWindowLong(processInfo.HWND, -20);
+        int nExStyle = localInterop.GetWindowLong(processInfo.HWND, -20);
         IntPtr hWndParent = localInterop.GetParent(processInfo.HWND);
         if (hWndParent == IntPtr.Zero && (nExStyle & NativeInteropDefinitions.WS_EX_LAYERED) != 0)
         {
@@ -122,8 +122,20 @@ namespace LorlaLia
         foreach (IntPtr secondaryWin in _secondaryHWNDs)
         {
           var childWindows = m_childWindowMonitor.RegisterWindowToMonitor(secondaryWin.ToInt32(), ChildWindowChanged);
-          bool skipRegistration = false; foreach (int childHWND in childWindows) { if (m_helper.GetSBSDKConnector().IsWindowRegisteredByOther(childHWND)) { skipRegistration = true; break; } }
-          if (skipRegistration) { windowRegistrationChanged(true); return; }
+          bool skipRegistration = false;
+          foreach (int childHWND in childWindows)
+          {
+            if (m_helper.GetSBSDKConnector().IsWindowRegisteredByOther(childHWND))
+            {
+              skipRegistration = true;
+              break;
+            }
+          }
+          if (skipRegistration)
+          {
+            windowRegistrationChanged(true);
+            return;
+          }
           SBSDKWindowContactProperties winProps = ((_overlayOptions & OverlayOptions.EnableMouse) > 0) ? SBSDKWindowContactProperties.BlockMouse : SBSDKWindowContactProperties.None;
           m_helper.GetSBSDKConnector().RegisterWindows(_overlayConsumer, childWindows, true, winProps, SBSDKWindowGestureProperties.AllTouches);
           m_helper.GetSBSDKConnector().RegisterWindow(_overlayConsumer, secondaryWin.ToInt32(), true, winProps, SBSDKWindowGestureProperties.AllTouches);
