@@ -88,27 +88,27 @@ using SMARTInkSBSDKConnector;
     /// </summary>
     private bool IsWindowActuallyVisible()
     {
-      double magicWidthDown = AttachedWndFrame.Width * 0.1;
-      double magicHeightDown = AttachedWndFrame.Height * 0.1;
+      double cornerInsetX = AttachedWndFrame.Width * 0.1;
+      double cornerInsetY = AttachedWndFrame.Height * 0.1;
 
       //make sure we can actually measure these points
-      if (magicWidthDown != 0 && magicHeightDown != 0)
+      if (cornerInsetX != 0 && cornerInsetY != 0)
       {
         //test 4 "corners" which are actually 10% in from the corners of the attached window
         Point testPoint = AttachedWndFrame.TopLeft;
-        testPoint.Offset(magicWidthDown, magicHeightDown);
+        testPoint.Offset(cornerInsetX, cornerInsetY);
         if (IsTopLevelWindowAtPoint(testPoint)) { return true; }
 
         testPoint = AttachedWndFrame.TopRight;
-        testPoint.Offset(-magicWidthDown, magicHeightDown);
+        testPoint.Offset(-cornerInsetX, cornerInsetY);
         if (IsTopLevelWindowAtPoint(testPoint)) { return true; }
 
         testPoint = AttachedWndFrame.BottomRight;
-        testPoint.Offset(-magicWidthDown, -magicHeightDown);
+        testPoint.Offset(-cornerInsetX, -cornerInsetY);
         if (IsTopLevelWindowAtPoint(testPoint)) { return true; }
 
         testPoint = AttachedWndFrame.BottomLeft;
-        testPoint.Offset(magicWidthDown, -magicHeightDown);
+        testPoint.Offset(cornerInsetX, -cornerInsetY);
         if (IsTopLevelWindowAtPoint(testPoint)) { return true; }
       }
       return false;
